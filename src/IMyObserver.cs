@@ -1,0 +1,7 @@
+namespace PrideTix
+{
+    public interface IMyObserver
+    {
+        void notify(string subject);
+    }
+}
