@@ -20,7 +20,7 @@ namespace PrideTix.Tests
             new Thread(host.execute) { IsBackground = true }.Start();
         }
 
-        public void notify(string subject)
+        void IMyObserver.notify(string subject)
         {
             if (subject == "Connection Terminated")
             {
