@@ -109,7 +109,7 @@ namespace PrideTix
 				sendResponse(response);
                 return "";
             }
-            if (request[1].Trim() == "")
+            if (Uri.CheckHostName(request[1].Trim()) == UriHostNameType.Unknown)
             {
                 response = "TESTLOGGEDON " + request[1].Trim() + " ERROR MALFORMED_COMMAND";
 				sendResponse(response);
@@ -126,8 +126,15 @@ namespace PrideTix
         }
 
 		private void sendResponse(string subject){
-			outputStream.WriteLine(subject);
-			outputStream.Flush();
+			try
+			{
+				outputStream.WriteLine(subject);
+				outputStream.Flush();
+			}
+			catch (IOException)
+			{
+				notify("Connection Terminated");
+			}
 		}
 
         public void addObserver(IMyObserver observer)

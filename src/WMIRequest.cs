@@ -33,9 +33,9 @@ namespace PrideTix
 				ManagementScope mgtScope = new ManagementScope(@"\\" + strComputer + @"\root\cimv2", connOptions);
 
 				mgtObjectQuery = new ObjectQuery("Select * from Win32_Process Where Name='explorer.exe'");
-				ManagementObjectSearcher searchMgtO = new ManagementObjectSearcher(mgtScope, mgtObjectQuery);
+				using ManagementObjectSearcher searchMgtO = new ManagementObjectSearcher(mgtScope, mgtObjectQuery);
 				
-				ManagementObjectCollection procMgtOCollection = searchMgtO.Get();
+				using ManagementObjectCollection procMgtOCollection = searchMgtO.Get();
 
 				String[] user = new string[2];
 
@@ -54,9 +54,10 @@ namespace PrideTix
 						if(userDomainAndName != ""){
 							response.response = enumResponse.LoggedIn;
 							response.AdditionalInfo = userDomainAndName;
-						}else{
+						}else if(response.response != enumResponse.LoggedIn){
 							response.response = enumResponse.NotLoggedIn;
 						}
+						mgtO.Dispose();
 				
 					}
 				}else{
@@ -69,6 +70,9 @@ namespace PrideTix
 			{
 				if(e.ErrorCode == -2147023174){
 					response.response = enumResponse.NoResponseFromPC;
+				}else{
+					response.response = enumResponse.ErrorOccurred;
+					response.AdditionalInfo = e.Message;
 				}
 			}
 			catch(Exception e)

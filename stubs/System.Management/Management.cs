@@ -52,7 +52,7 @@ namespace System.Management
         }
     }
 
-    public class ManagementObjectSearcher
+    public class ManagementObjectSearcher : IDisposable
     {
         private ManagementScope scope;
         private ObjectQuery query;
@@ -94,15 +94,26 @@ namespace System.Management
             }
             return found;
         }
+
+        public void Dispose()
+        {
+        }
     }
 
-    public class ManagementObjectCollection : List<ManagementObject>
+    public class ManagementObjectCollection : List<ManagementObject>, IDisposable
     {
+        public void Dispose()
+        {
+        }
     }
 
-    public class ManagementObject
+    public class ManagementObject : IDisposable
     {
         internal string procDir;
+
+        public void Dispose()
+        {
+        }
 
         public object InvokeMethod(string methodName, object[] args)
         {

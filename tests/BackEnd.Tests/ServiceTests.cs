@@ -76,6 +76,7 @@ namespace PrideTix.Tests
                 Assert.Equal("TESTLOGGEDON PC01 ERROR UNRECOGNISED_COMMAND", ask(client, "HELLO PC01"));
                 Assert.Equal("TESTLOGGEDON TESTLOGGEDON ERROR MALFORMED_COMMAND", ask(client, "TESTLOGGEDON"));
                 Assert.Equal("TESTLOGGEDON TESTLOGGEDON a b ERROR MALFORMED_COMMAND", ask(client, "TESTLOGGEDON a b"));
+                Assert.Equal(@"TESTLOGGEDON \\localhost ERROR MALFORMED_COMMAND", ask(client, @"TESTLOGGEDON \\localhost"));
             }
         }
 
@@ -100,6 +101,11 @@ namespace PrideTix.Tests
             ask(client, "");
             client.Client.LingerState = new LingerOption(true, 0);
             client.Client.Close();
+            Assert.True(terminated.Wait(10000));
+            terminated.Reset();
+            client = connect();
+            client.GetStream().Write(System.Text.Encoding.ASCII.GetBytes(new string('\n', 200)));
+            client.Close();
             Assert.True(terminated.Wait(10000));
         }
     }
