@@ -66,7 +66,7 @@ namespace System.Management
         public ManagementObjectCollection Get()
         {
             string computer = scope.path.TrimStart('\\').Split('\\')[0];
-            if (computer != "." && !computer.Equals("localhost", StringComparison.OrdinalIgnoreCase)
+            if (!computer.Equals("localhost", StringComparison.OrdinalIgnoreCase)
                 && !computer.Equals(Environment.MachineName, StringComparison.OrdinalIgnoreCase))
             {
                 throw new COMException("The RPC server is unavailable.", unchecked((int)0x800706BA));
