@@ -12,13 +12,9 @@ namespace PrideTix
 			Response response;
 			response = new Response();
 			ConnectionOptions connOptions = new ConnectionOptions();
-			ObjectQuery mgtObjectQuery = new ObjectQuery();
-			ManagementObject mgtObject = new ManagementObject();
 			response.AdditionalInfo = "";
 			try
 			{
-				string	strComputer = prmComputer;
-				
 				connOptions.Impersonation = System.Management.ImpersonationLevel.Impersonate;
 				connOptions.Authentication = System.Management.AuthenticationLevel.Packet;
 
@@ -30,9 +26,9 @@ namespace PrideTix
                 }
                 connOptions.Timeout = TimeSpan.FromSeconds(config.timeout);
 
-				ManagementScope mgtScope = new ManagementScope(@"\\" + strComputer + @"\root\cimv2", connOptions);
+				ManagementScope mgtScope = new ManagementScope(@"\\" + prmComputer + @"\root\cimv2", connOptions);
 
-				mgtObjectQuery = new ObjectQuery("Select * from Win32_Process Where Name='explorer.exe'");
+				ObjectQuery mgtObjectQuery = new ObjectQuery("Select * from Win32_Process Where Name='explorer.exe'");
 				using ManagementObjectSearcher searchMgtO = new ManagementObjectSearcher(mgtScope, mgtObjectQuery);
 				
 				using ManagementObjectCollection procMgtOCollection = searchMgtO.Get();
@@ -44,7 +40,7 @@ namespace PrideTix
 					foreach(ManagementObject mgtO in procMgtOCollection)
 					{
 				
-						mgtO.InvokeMethod("GetOwner", (object[])user); 
+						mgtO.InvokeMethod("GetOwner", user); 
 						string userName = "" ; string userDomain = ""; string userDomainAndName = "";
 						userName = user[0];
 						if(user[0] == null){userName = "";}

@@ -30,10 +30,6 @@ namespace System.Management
     {
         public string query;
 
-        public ObjectQuery() : this("")
-        {
-        }
-
         public ObjectQuery(string query)
         {
             this.query = query;
